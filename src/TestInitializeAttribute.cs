@@ -1,0 +1,8 @@
+using System;
+
+namespace Valnetra.Test
+{
+    public class TestInitializeAttribute : Attribute
+    {
+    }
+}

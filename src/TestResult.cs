@@ -1,0 +1,11 @@
+namespace Valnetra.Test
+{
+    public enum TestResult
+    {
+        PASS,
+        FAIL,
+        WARN,
+        BLOCK,
+        SKIP
+    }
+}
