@@ -37,6 +37,7 @@ namespace Valnetra.Test
                 int cIndex = assemblyName.IndexOf(',');
                 logFileName = assemblyName.Substring(0, cIndex);
             }
+            Logger.LogFile = logFileName;
 
             //3) Get all types 
             Type[] types = asmb.GetExportedTypes();
@@ -419,6 +420,7 @@ namespace Valnetra.Test
             {
                 Console.WriteLine(ex);
             }
+            Pause();
         }
 
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Valnetra.Log;
 using Valnetra.Test;
 using Xunit;
 
@@ -55,6 +56,10 @@ namespace Valnetra.Test.Tests
 
         private static string RunMain(params string[] args)
         {
+            // As in a new process, nothing is logged to a file before Run names it, and Pause
+            // finds no key to wait for.
+            Logger.LogFile = null;
+            Console.SetIn(new StringReader(""));
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
@@ -96,6 +101,36 @@ namespace Valnetra.Test.Tests
                 "[WARNING] End test: Fourth Test result: [BLOCKED]",
                 "[WARNING] End test: Fifth Test result: [SKIPPED]",
                 "[INFO] Cleanup OrderedTests");
+        }
+
+        [Fact]
+        public void WritesTheConsoleLinesToTheFileNamedByLog()
+        {
+            string logFile = Path.GetTempFileName();
+            try
+            {
+                string output = RunMain("/dll:" + TestDll, "/class:OrderedTests", "/log:" + logFile);
+
+                string log = File.ReadAllText(logFile);
+                Assert.Contains("[INFO] End test: First Test result: [PASS]", log);
+                Assert.StartsWith(log, output);
+            }
+            finally
+            {
+                File.Delete(logFile);
+            }
+        }
+
+        [Fact]
+        public void WritesTheLogToTheAssemblysSimpleNameWithoutLog()
+        {
+            File.Delete("TestDriver.Tests");
+
+            RunMain("/dll:" + TestDll, "/class:OrderedTests");
+
+            string log = File.ReadAllText("TestDriver.Tests");
+            File.Delete("TestDriver.Tests");
+            Assert.Contains("[INFO] Cleanup OrderedTests", log);
         }
     }
 }
