@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Valnetra.Log;
-using Valnetra.Test;
 using Xunit;
 
 namespace Valnetra.Test.Tests
@@ -43,8 +42,80 @@ namespace Valnetra.Test.Tests
             return TestResult.BLOCK;
         }
 
+        // Public and returning TestResult, but not marked, so never run.
+        public TestResult NotATest()
+        {
+            return TestResult.PASS;
+        }
+
         [TestCleanup]
         public void Teardown()
+        {
+        }
+    }
+
+    // Its direct base is not TestBase, so it is never run.
+    public class DerivedTests : OrderedTests
+    {
+    }
+
+    public class OptionTests : TestBase
+    {
+        [TestMethod]
+        public TestResult ReadsOptions()
+        {
+            string name;
+            string flag;
+            return CmdlineArgs.TryGetValue("name", out name) && name == "value"
+                && CmdlineArgs.TryGetValue("flag", out flag) && flag == null
+                ? TestResult.PASS : TestResult.FAIL;
+        }
+    }
+
+    public class ThrowingTests : TestBase
+    {
+        [TestMethod(Val = 1)]
+        public TestResult Throws()
+        {
+            throw new InvalidOperationException("boom {x}");
+        }
+
+        [TestMethod(Val = 2)]
+        public TestResult RunsAfter()
+        {
+            return TestResult.PASS;
+        }
+
+        [TestCleanup]
+        public void Teardown()
+        {
+        }
+    }
+
+    public class BrokenSetupTests : TestBase
+    {
+        [TestInitialize]
+        public void Setup()
+        {
+            throw new InvalidOperationException("setup failed");
+        }
+
+        [TestMethod]
+        public TestResult NeverRuns()
+        {
+            return TestResult.PASS;
+        }
+
+        [TestCleanup]
+        public void Teardown()
+        {
+        }
+    }
+
+    public class NoTestsTests : TestBase
+    {
+        [TestInitialize]
+        public void Setup()
         {
         }
     }
@@ -131,6 +202,76 @@ namespace Valnetra.Test.Tests
             string log = File.ReadAllText("TestDriver.Tests");
             File.Delete("TestDriver.Tests");
             Assert.Contains("[INFO] Cleanup OrderedTests", log);
+        }
+
+        [Fact]
+        public void PicksClassesByNameOrElseEveryDirectTestBaseClass()
+        {
+            string named = RunMain("/dll:" + TestDll, "/class:orderedTESTS,,derivedtests,optiontests");
+
+            Assert.Contains("Invoking Constructor for OrderedTests", named);
+            Assert.Contains("Invoking Constructor for OptionTests", named);
+            Assert.DoesNotContain("DerivedTests", named);
+            Assert.DoesNotContain("ThrowingTests", named);
+
+            string all = RunMain("/dll:" + TestDll);
+
+            foreach (string name in new[] { "OrderedTests", "OptionTests", "ThrowingTests", "BrokenSetupTests", "NoTestsTests" })
+            {
+                Assert.Contains("Invoking Constructor for " + name, all);
+            }
+            Assert.DoesNotContain("DerivedTests", all);
+        }
+
+        [Fact]
+        public void PicksOnlyMarkedMethodsByName()
+        {
+            string output = RunMain("/dll:" + TestDll, "/class:OrderedTests", "/method:SECOND,notatest");
+
+            Assert.Contains("[INFO] Begin test: Second", output);
+            Assert.DoesNotContain("Begin test: First", output);
+            Assert.DoesNotContain("NotATest", output);
+        }
+
+        [Fact]
+        public void HandsEveryOptionToTheTestClass()
+        {
+            string output = RunMain("/dll:" + TestDll, "/class:OptionTests", "/name:value", "/flag");
+
+            Assert.Contains("[INFO] End test: ReadsOptions Test result: [PASS]", output);
+        }
+
+        [Fact]
+        public void BadArgumentsOrAMissingAssemblyRunNothing()
+        {
+            foreach (string[] args in new[] { new[] { "/class:OrderedTests" }, new[] { "/dll:" + TestDll, "OrderedTests" } })
+            {
+                string usage = RunMain(args);
+                Assert.Contains("[ERROR] Usage: TestDriver /dll:dllpath", usage);
+                Assert.DoesNotContain("Invoking", usage);
+            }
+
+            string missing = RunMain("/dll:" + Path.Combine(Path.GetTempPath(), "NoSuchTests.dll"));
+
+            Assert.Contains("[ERROR] Exception loading log and assembly:", missing);
+            Assert.DoesNotContain("Invoking", missing);
+        }
+
+        [Fact]
+        public void ErrorsInATestClassAreLoggedAndTheRunGoesOn()
+        {
+            string output = RunMain("/dll:" + TestDll, "/class:ThrowingTests,BrokenSetupTests,NoTestsTests");
+
+            AssertInOrder(output,
+                "[ERROR] Throws:",
+                "[ERROR] Inner exception : System.InvalidOperationException: boom {x}",
+                "[INFO] End test: RunsAfter Test result: [PASS]",
+                "[INFO] Cleanup ThrowingTests");
+            Assert.Contains("[ERROR] Error occured for  class BrokenSetupTests:", output);
+            Assert.DoesNotContain("NeverRuns", output);
+            Assert.DoesNotContain("Cleanup BrokenSetupTests", output);
+            Assert.Contains("[WARNING] NoTestsTests does not own any [TestMethod] Attribute.", output);
+            Assert.DoesNotContain("Initializing NoTestsTests", output);
         }
     }
 }
