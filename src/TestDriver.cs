@@ -181,12 +181,12 @@ namespace Valnetra.Test
 
                 Type attributeType = typeof(TestCleanupAttribute);
                 List<MemberInfo> testCleanups = new List<MemberInfo>();
-                object[] tsimatts;
+                object[] attributes;
 
                 foreach (var mi in members)
                 {
-                    tsimatts = mi.GetCustomAttributes(attributeType, true);
-                    if (tsimatts.Length > 0)
+                    attributes = mi.GetCustomAttributes(attributeType, true);
+                    if (attributes.Length > 0)
                     {
                         testCleanups.Add(mi);
                     }
@@ -220,12 +220,12 @@ namespace Valnetra.Test
 
             Type attributeType = typeof(TestInitializeAttribute);
             List<MemberInfo> testInitializes = new List<MemberInfo>();
-            object[] tsimatts;
+            object[] attributes;
 
             foreach (var mi in members)
             {
-                tsimatts = mi.GetCustomAttributes(attributeType, true);
-                if (tsimatts.Length > 0)
+                attributes = mi.GetCustomAttributes(attributeType, true);
+                if (attributes.Length > 0)
                 {
                     testInitializes.Add(mi);
                 }
@@ -253,7 +253,7 @@ namespace Valnetra.Test
             Type attributeType = typeof(TestMethodAttribute);
             string[] candidates = SplitString(testName);
             int candL = candidates.Length;
-            object[] tsimatts;
+            object[] attributes;
 
             foreach (var mi in methodInfos)
             {
@@ -266,8 +266,8 @@ namespace Valnetra.Test
                         // without a message.
                         if (string.Compare(candidates[i], mi.Name, true) == 0)
                         {
-                            tsimatts = mi.GetCustomAttributes(attributeType, true);
-                            if (tsimatts.Length > 0)
+                            attributes = mi.GetCustomAttributes(attributeType, true);
+                            if (attributes.Length > 0)
                             {
                                 testMethodList.Add(mi);
                             }
@@ -276,8 +276,8 @@ namespace Valnetra.Test
                 }
                 else
                 {
-                    tsimatts = mi.GetCustomAttributes(attributeType, true);
-                    if (tsimatts.Length > 0)
+                    attributes = mi.GetCustomAttributes(attributeType, true);
+                    if (attributes.Length > 0)
                     {
                         testMethodList.Add(mi);
                     }
