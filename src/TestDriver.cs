@@ -46,8 +46,7 @@ namespace Valnetra.Test
             //4) Find class that accords with the class/case
             string[] classes = SplitString(testClass);
             List<Type> testClasses = new List<Type>();
-            int len = classes.Length;
-            if (len > 0)
+            if (classes.Length > 0)
             {
                 foreach (Type type in types)
                 {
